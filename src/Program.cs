@@ -42,6 +42,8 @@ namespace TORRANOR.RMM.Agent
                     services.AddSingleton<IManagementService, ManagementService>();
                     services.AddSingleton<IUpdateService, UpdateService>();
                     services.AddHttpClient();
+                    // UpdateService takes a plain HttpClient; the factory above makes it.
+                    services.AddSingleton(sp => sp.GetRequiredService<IHttpClientFactory>().CreateClient());
                 })
                 .ConfigureLogging((hostContext, logging) =>
                 {
@@ -49,11 +51,13 @@ namespace TORRANOR.RMM.Agent
                     // two sinks added next.
                     logging.ClearProviders();
                     logging.AddConsole();
-                    logging.AddEventLog(settings =>
-                    {
-                        settings.SourceName = "TORRANOR RMM Agent";
-                        settings.LogName = "Application";
-                    });
+                    // The Event Log exists only on Windows; elsewhere the console is the only sink.
+                    if (OperatingSystem.IsWindows())
+                        logging.AddEventLog(settings =>
+                        {
+                            settings.SourceName = "TORRANOR RMM Agent";
+                            settings.LogName = "Application";
+                        });
                 })
                 .Build();
 

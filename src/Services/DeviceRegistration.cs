@@ -711,7 +711,7 @@ namespace TORRANOR.RMM.Agent.Services
         /// Returns the first non-loopback IPv4 address resolved for the host name; IPv6-only hosts
         /// and DNS errors both give "unknown".
         /// </summary>
-        private static string GetLocalIpAddress()
+        internal static string GetLocalIpAddress()
         {
             try
             {
