@@ -11,6 +11,20 @@ namespace TORRANOR.RMM.Agent.Tests
 {
     public class WorkerTests
     {
+        /// <summary>Runs the real Worker over the fake socket until its inbox is empty, then stops it.</summary>
+        private static async Task RunUntilDrainedAsync(FakeRegistration registration, FakeSocket socket)
+        {
+            var monitoring = new MonitoringService(NullLogger<MonitoringService>.Instance, socket);
+            var management = new ManagementService(NullLogger<ManagementService>.Instance, monitoring);
+            var config = LoopbackHost.Config(("ServerUrl", "ws://127.0.0.1:9"));
+            using var update = new UpdateService(NullLogger<UpdateService>.Instance, config, new HttpClient(), registration);
+            var worker = new Worker(NullLogger<Worker>.Instance, socket, registration, monitoring, management, update, config);
+
+            await worker.StartAsync(CancellationToken.None);
+            await Task.WhenAny(socket.Drained.Task, Task.Delay(TimeSpan.FromSeconds(20)));
+            await worker.StopAsync(CancellationToken.None);
+        }
+
         [Fact]
         public async Task Worker_HandlesRotationPassesOthersOnAndReregistersWhenRejected()
         {
@@ -21,20 +35,32 @@ namespace TORRANOR.RMM.Agent.Tests
             socket.Inbox.Enqueue(null);
             socket.LastCloseStatus = WebSocketCloseStatus.PolicyViolation;
             socket.LastCloseDescription = "Device not registered";
-            var monitoring = new MonitoringService(NullLogger<MonitoringService>.Instance, socket);
-            var management = new ManagementService(NullLogger<ManagementService>.Instance, monitoring);
-            var config = LoopbackHost.Config(("ServerUrl", "ws://127.0.0.1:9"));
-            using var update = new UpdateService(NullLogger<UpdateService>.Instance, config, new HttpClient(), registration);
-            var worker = new Worker(NullLogger<Worker>.Instance, socket, registration, monitoring, management, update, config);
-
-            await worker.StartAsync(CancellationToken.None);
-            await Task.WhenAny(socket.Drained.Task, Task.Delay(TimeSpan.FromSeconds(20)));
-            await worker.StopAsync(CancellationToken.None);
+            await RunUntilDrainedAsync(registration, socket);
 
             Assert.Contains("token:t2", registration.Calls);
             Assert.Contains("reregister", registration.Calls);
             // One on connect, one for the pushed request, one on the reconnect after the drop.
             Assert.Equal(3, socket.Sent.Count(m => JObject.Parse(m)["type"]?.ToString() == "system_info"));
+        }
+
+        [Fact]
+        public async Task Worker_AnswersRecoveryChallengeAndEnrollmentThenClearsTheCode()
+        {
+            var registration = new FakeRegistration { RecoveryCode = "RC-1", PublicKey = "pk" };
+            var socket = new FakeSocket();
+            socket.Inbox.Enqueue("{\"type\":\"recovery_required\"}");
+            socket.Inbox.Enqueue("{\"type\":\"auth_challenge\",\"nonce\":\"n1\"}");
+            socket.Inbox.Enqueue("{\"type\":\"enrollment_challenge\",\"nonce\":\"n2\"}");
+            socket.Inbox.Enqueue("{\"type\":\"key_replacement_pending\"}");
+            await RunUntilDrainedAsync(registration, socket);
+
+            var sent = socket.Sent.Select(JObject.Parse).ToList();
+            JObject Of(string type) => sent.Single(m => m["type"]?.ToString() == type);
+            Assert.Equal("RC-1", Of("recovery_auth")["code"]?.ToString());
+            Assert.Equal("sig:n1.dev-1.connect", Of("auth_proof")["signature"]?.ToString());
+            Assert.Equal("pk", Of("enroll_key")["publicKey"]?.ToString());
+            Assert.Equal("sig:n2", Of("enroll_key")["secretSignature"]?.ToString());
+            Assert.Null(registration.RecoveryCode);
         }
     }
 
@@ -155,6 +181,31 @@ namespace TORRANOR.RMM.Agent.Tests
             Assert.Equal("rt", JObject.Parse(posted!)["registrationToken"]?.ToString());
             if (fromServer) Assert.Equal("srv-1", id);
             else Assert.StartsWith(Environment.MachineName + "-", id);
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public async Task DownloadUpdate_KeepsThePackageOnlyWhenTheHashFileMatches(bool hashMatches)
+        {
+            const string version = "0.0.0-test";
+            var package = Encoding.UTF8.GetBytes("package bytes");
+            var hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(hashMatches ? package : new byte[1]));
+            var (app, url) = await LoopbackHost.StartAsync(a =>
+            {
+                a.MapGet($"/updates/BelnoVio.{version}.zip", () => Results.Bytes(package));
+                a.MapGet($"/updates/BelnoVio.{version}.sha256", () => hash);
+            });
+            await using var _ = app;
+            var path = Path.Combine(Path.GetTempPath(), $"BelnoVio.{version}.zip");
+            using var update = new UpdateService(NullLogger<UpdateService>.Instance,
+                LoopbackHost.Config(("UpdateUrl", url + "/updates")), new HttpClient(), new FakeRegistration());
+            try
+            {
+                Assert.Equal(hashMatches, await update.DownloadUpdateAsync(version));
+                Assert.Equal(hashMatches, File.Exists(path));
+            }
+            finally { File.Delete(path); }
         }
 
         [Fact]

@@ -15,6 +15,7 @@ namespace TORRANOR.RMM.Agent.Tests
     {
         public string? Token = "tok";
         public string DeviceId = "dev-1";
+        public string? RecoveryCode, PublicKey;
         public readonly ConcurrentQueue<string> Calls = new();
         public Task<string> RegisterDeviceAsync() { Calls.Enqueue("register"); return Task.FromResult(DeviceId); }
         public Task<string> GetDeviceIdAsync() => Task.FromResult(DeviceId);
@@ -23,12 +24,12 @@ namespace TORRANOR.RMM.Agent.Tests
         public void EnsureRegistryHardened() { }
         public bool HasOrganizationCredentials() => true;
         public Task<string> ForceReregisterAsync() { Calls.Enqueue("reregister"); return Task.FromResult("dev-2"); }
-        public Task<string> GetRecoveryCodeAsync() => Task.FromResult<string>(null!);
-        public Task ClearRecoveryCodeAsync() => Task.CompletedTask;
+        public Task<string> GetRecoveryCodeAsync() => Task.FromResult(RecoveryCode!);
+        public Task ClearRecoveryCodeAsync() { RecoveryCode = null; return Task.CompletedTask; }
         public Task<bool> IsKeyEnrolledAsync() => Task.FromResult(true);
         public Task MarkKeyEnrolledAsync() => Task.CompletedTask;
-        public Task<string> GetDevicePublicKeyAsync() => Task.FromResult<string>(null!);
-        public Task<string> SignAsync(string data) => Task.FromResult<string>(null!);
+        public Task<string> GetDevicePublicKeyAsync() => Task.FromResult(PublicKey!);
+        public Task<string> SignAsync(string data) => Task.FromResult("sig:" + data);
     }
 
     /// <summary>Hands out queued messages, then a close; records what is sent.</summary>
