@@ -40,8 +40,12 @@ namespace TORRANOR.RMM.Agent.Services
             // stays at the cap.
             try
             {
-                while (_queue.Count >= MaxQueued) _queue.TryDequeue(out _);
-                _queue.Enqueue((kind, detail));
+                // The lock keeps this from dropping the head while FlushAsync removes it.
+                lock (_queue)
+                {
+                    while (_queue.Count >= MaxQueued) _queue.TryDequeue(out _);
+                    _queue.Enqueue((kind, detail));
+                }
             }
             catch { /* diagnostics must never break the caller */ }
         }
@@ -85,7 +89,13 @@ namespace TORRANOR.RMM.Agent.Services
                     // A non-success status ends the flush with this finding still at the head of
                     // the queue.
                     if (!res.IsSuccessStatusCode) return; // keep the rest for the next connect
-                    _queue.TryDequeue(out _);
+                    // Only the sent finding is removed: if Enqueue dropped it at the cap meanwhile,
+                    // the new head is still unsent and stays queued.
+                    lock (_queue)
+                    {
+                        if (_queue.TryPeek(out var head) && head.Kind == item.Kind && ReferenceEquals(head.Detail, item.Detail))
+                            _queue.TryDequeue(out _);
+                    }
                 }
             }
             catch (Exception ex)

@@ -236,10 +236,12 @@ namespace TORRANOR.RMM.Agent.Services
             {
                 try
                 {
-                    // Missing keys are skipped rather than created. Opening writable and changing
-                    // the ACL need administrative or LocalSystem rights, otherwise the catch
-                    // records the key as failed.
-                    using var key = Registry.LocalMachine.OpenSubKey(keyPath, writable: true);
+                    // Missing keys are skipped rather than created. Opening writable with
+                    // ChangePermissions (needed by SetAccessControl) and changing the ACL need
+                    // administrative or LocalSystem rights, otherwise the catch records the key as
+                    // failed.
+                    using var key = Registry.LocalMachine.OpenSubKey(keyPath, RegistryKeyPermissionCheck.ReadWriteSubTree,
+                        RegistryRights.ReadKey | RegistryRights.WriteKey | RegistryRights.ChangePermissions);
                     if (key is null)
                     {
                         continue;
@@ -475,7 +477,8 @@ namespace TORRANOR.RMM.Agent.Services
             {
                 if (CngKey.Exists(DeviceKeyName, CngProvider.MicrosoftSoftwareKeyStorageProvider, CngKeyOpenOptions.MachineKey))
                 {
-                    var existing = CngKey.Open(DeviceKeyName, CngProvider.MicrosoftSoftwareKeyStorageProvider, CngKeyOpenOptions.MachineKey);
+                    // ECDsaCng keeps its own duplicate of the handle, so the opened key is disposed.
+                    using var existing = CngKey.Open(DeviceKeyName, CngProvider.MicrosoftSoftwareKeyStorageProvider, CngKeyOpenOptions.MachineKey);
                     return new ECDsaCng(existing);
                 }
             }
@@ -498,7 +501,7 @@ namespace TORRANOR.RMM.Agent.Services
             parameters.Parameters.Add(new CngProperty("Length", BitConverter.GetBytes(256), CngPropertyOptions.None));
             // Creation sits outside the try, so errors here reach the caller;
             // GetDevicePublicKeyAsync catches them.
-            var created = CngKey.Create(CngAlgorithm.ECDsaP256, DeviceKeyName, parameters);
+            using var created = CngKey.Create(CngAlgorithm.ECDsaP256, DeviceKeyName, parameters);
             _logger.LogInformation("Generated new device identity keypair (CNG machine key, non-exportable)");
             return new ECDsaCng(created);
         }

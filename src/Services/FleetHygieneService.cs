@@ -78,6 +78,8 @@ public static class FleetHygieneService
         // ─── 1) Duplicate agent services (different service key, same agent) ──
         foreach (var svc in ServiceController.GetServices())
         {
+            // Each controller holds a service manager handle, released at the end of its pass.
+            using var ownedService = svc;
             string name;
             // Reading a property can throw for a service that goes away during enumeration, so
             // such services are skipped.
@@ -228,7 +230,7 @@ public static class FleetHygieneService
         try
         {
             // Status is left out if the service cannot be queried.
-            var sc = new ServiceController(name);
+            using var sc = new ServiceController(name);
             obj["status"] = sc.Status.ToString();
         }
         catch { }
