@@ -739,8 +739,8 @@ namespace TORRANOR.RMM.Agent.Services
             var machineName = Environment.MachineName;
             // The default GUID string format begins with eight hex digits before the first hyphen,
             // so this slice always has eight characters.
-            var timestamp = Guid.NewGuid().ToString()[..8];
-            return $"{machineName}-{timestamp}";
+            var randomSuffix = Guid.NewGuid().ToString()[..8];
+            return $"{machineName}-{randomSuffix}";
         }
 
         // Legacy plaintext registry value names that predate the encrypted-at-rest layout.

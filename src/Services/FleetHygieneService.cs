@@ -136,10 +136,10 @@ public static class FleetHygieneService
             // Together with the branch below, this reports every entry whose location is set and
             // is not this install, whether or not that folder still exists.
             bool locationGone = !string.IsNullOrEmpty(installDir) && !Directory.Exists(installDir);
-            bool pointsAtUs = !string.IsNullOrEmpty(installDir) && !isOwnPerMachine;
+            bool pointsElsewhere = !string.IsNullOrEmpty(installDir) && !isOwnPerMachine;
             // Stale = pointed-at install location is missing, OR points at an existing
             // install location other than ours.
-            if (locationGone || (pointsAtUs && Directory.Exists(installDir)))
+            if (locationGone || (pointsElsewhere && Directory.Exists(installDir)))
                 findings.Add(entry);
         }
 
