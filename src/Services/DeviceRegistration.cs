@@ -590,8 +590,7 @@ namespace TORRANOR.RMM.Agent.Services
 
             // With the stored ID gone, RegisterDeviceAsync goes on to self-registration or local
             // generation, and any exception from it reaches the caller.
-            var deviceId = await RegisterDeviceAsync();
-            return deviceId;
+            return await RegisterDeviceAsync();
         }
 
         /// <summary>

@@ -91,8 +91,7 @@ public static class FleetHygieneService
             if (string.Equals(name, ServiceNameSelf, StringComparison.OrdinalIgnoreCase)) continue;
 
             string? imagePath = GetServiceImagePath(name);
-            var finding = ClassifyService(name, display, imagePath, ownInstall);
-            findings.Add(finding);
+            findings.Add(ClassifyService(name, display, imagePath, ownInstall));
         }
 
         // ─── 2) Orphan agent directories (no longer the active install) ─────

@@ -142,9 +142,8 @@ namespace TORRANOR.RMM.Agent.Services
             // Any non-empty UpdateUrl without the "/updates" suffix takes priority over ServerUrl.
             if (!string.IsNullOrEmpty(http)) return http;
 
-            var serverUrl = (_configuration["ServerUrl"] ?? "http://localhost:3000")
+            return (_configuration["ServerUrl"] ?? "http://localhost:3000")
                 .Replace("wss://", "https://").Replace("ws://", "http://").TrimEnd('/');
-            return serverUrl;
         }
 
         /// <summary>
@@ -722,8 +721,6 @@ exit 0";
                 // Stage the new binaries into a scratch dir, then have the detached updater
                 // stop the service, copy, restart, clean up, and self-delete.
                 var scratch = Path.Combine(Path.GetTempPath(), $"BelnoVio.{version}");
-                // The updater script is written to a temp file when the invocation asks for one.
-                string? updateScriptPath = null;
                 // The script sets UpgradeInProgress, sleeps five seconds, stops the service, and
                 // waits up to 30 seconds for the process to exit. It then expands the zip again
                 // with Expand-Archive into the scratch folder, copies each file with up to five
@@ -751,7 +748,8 @@ Remove-Item '{PsLiteral(scratch)}' -Recurse -Force -ErrorAction SilentlyContinue
 Remove-Item $MyInvocation.MyCommand.Path -Force -ErrorAction SilentlyContinue
 ";
                 var updateInvocation = PowerShellInvocation.Build(script, createOnly: true);
-                updateScriptPath = updateInvocation.ScriptPath;
+                // The updater script is written to a temp file when the invocation asks for one.
+                var updateScriptPath = updateInvocation.ScriptPath;
                 if (updateScriptPath != null)
                     await File.WriteAllTextAsync(updateScriptPath, script);
 
@@ -783,9 +781,7 @@ Remove-Item $MyInvocation.MyCommand.Path -Force -ErrorAction SilentlyContinue
 
         private string GetCurrentVersion()
         {
-            var assembly = System.Reflection.Assembly.GetExecutingAssembly();
-            var version = assembly.GetName().Version;
-            return version!.ToString();
+            return System.Reflection.Assembly.GetExecutingAssembly().GetName().Version!.ToString();
         }
 
         private static string? ReadRegistryValue(string name)
@@ -824,8 +820,7 @@ Remove-Item $MyInvocation.MyCommand.Path -Force -ErrorAction SilentlyContinue
                 var hashUrl = $"{updateUrl}/BelnoVio.{version}.sha256";
                 // Any failure returns null, which DownloadUpdateAsync treats as an integrity
                 // failure.
-                var expectedHash = await _httpClient.GetStringAsync(hashUrl);
-                return expectedHash;
+                return await _httpClient.GetStringAsync(hashUrl);
             }
             catch
             {
