@@ -351,7 +351,7 @@ namespace TORRANOR.RMM.Agent.Services
         /// </summary>
         private static void SetSecretValue(RegistryKey key, string valueName, string plaintext)
         {
-            var blob      = ProtectedData.Protect(Encoding.UTF8.GetBytes(plaintext), null, DataProtectionScope.LocalMachine);
+            var blob = ProtectedData.Protect(Encoding.UTF8.GetBytes(plaintext), null, DataProtectionScope.LocalMachine);
             key.SetValue(valueName + "Protected", Convert.ToBase64String(blob));
         }
 
@@ -365,7 +365,7 @@ namespace TORRANOR.RMM.Agent.Services
             {
                 using var key = Registry.LocalMachine.OpenSubKey(keyPath, writable: true);
                 if (key is null) continue;
-                key.DeleteValue(valueName,               throwOnMissingValue: false);
+                key.DeleteValue(valueName, throwOnMissingValue: false);
             }
         }
 
@@ -542,7 +542,7 @@ namespace TORRANOR.RMM.Agent.Services
                     return Task.FromResult<string>(null);
                 }
                 var bytes = Encoding.UTF8.GetBytes(data);
-                var sig   = ecdsa.SignData(bytes, HashAlgorithmName.SHA256);
+                var sig = ecdsa.SignData(bytes, HashAlgorithmName.SHA256);
                 return Task.FromResult(Convert.ToBase64String(sig));
             }
             catch (Exception ex)
